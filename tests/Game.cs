@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Text.Json;
 using BepInEx;
-using HoldfastGame;
 using HoldfastSharedMethods;
 using UnityEngine;
 using Xunit;
@@ -20,8 +19,8 @@ namespace HoldfastCensus.Tests
     /// </summary>
     public abstract class Game : IDisposable
     {
-        protected readonly ClientModLoaderManager Manager;
-        protected readonly ClientRoundPlayerManager Scoreboard = new ClientRoundPlayerManager();
+        protected readonly HoldfastGame.ClientModLoaderManager Manager;
+        protected readonly HoldfastGame.ClientRoundPlayerManager Scoreboard = new HoldfastGame.ClientRoundPlayerManager();
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "census-" + Guid.NewGuid().ToString("N"));
         private readonly GameObject _pluginObject = new GameObject("BepInEx_Manager");
         private readonly GameObject _clientObject = new GameObject("Client");
@@ -30,9 +29,9 @@ namespace HoldfastCensus.Tests
         {
             Paths.PluginPath = _dir;
             _pluginObject.AddComponent<HoldfastCensusPlugin>();
-            Manager = _clientObject.AddComponent<ClientModLoaderManager>();
-            ClientComponentReferenceManager.ClientInstance =
-                new ClientComponentReferenceManager { clientRoundPlayerManager = Scoreboard };
+            Manager = _clientObject.AddComponent<HoldfastGame.ClientModLoaderManager>();
+            HoldfastGame.ClientComponentReferenceManager.ClientInstance =
+                new HoldfastGame.ClientComponentReferenceManager { clientRoundPlayerManager = Scoreboard };
             Time.RunFrame(0.1f);
         }
 
@@ -40,7 +39,7 @@ namespace HoldfastCensus.Tests
         {
             UnityEngine.Object.Destroy(_pluginObject);
             UnityEngine.Object.Destroy(_clientObject);
-            ClientComponentReferenceManager.ClientInstance = null;
+            HoldfastGame.ClientComponentReferenceManager.ClientInstance = null;
             HoldfastCensusPlugin.SelfOnlyBuild = false;
             uLink.Network.peerType = uLink.NetworkPeerType.Disconnected;
             uLink.Network.status = uLink.NetworkStatus.Disconnected;
@@ -65,6 +64,40 @@ namespace HoldfastCensus.Tests
             if (!Directory.Exists(dir)) return new List<JsonElement>();
             return Directory.GetFiles(dir).OrderBy(f => f)
                 .Select(f => JsonDocument.Parse(File.ReadAllText(f)).RootElement).ToList();
+        }
+
+        internal static Aggregation.SessionManager Tracker => HoldfastCensusPlugin.Instance.Tracker;
+
+        protected void StartRound(int roundId = 7)
+        {
+            Send(g => g.OnRoundDetails(roundId, "Test Server", "Valley", FactionCountry.North,
+                FactionCountry.South, GameplayMode.Battle, GameType.Public));
+        }
+
+        protected void Spawn(int playerId, FactionCountry faction, GameObject playerObject = null)
+        {
+            Send(g => g.OnPlayerSpawned(playerId, playerId, faction, PlayerClass.Infantry, 1, playerObject));
+        }
+
+        // The local player's own spawn carries a PlayerOwner.
+        protected static GameObject Owned()
+        {
+            var go = new GameObject("owned");
+            go.AddComponent<HoldfastGame.PlayerOwner>();
+            return go;
+        }
+
+        protected void SetScore(int playerId, int kills, int deaths, int score)
+        {
+            Scoreboard.RoundPlayers.Add(new HoldfastGame.RoundPlayer { NetworkPlayerID = playerId, Kills = kills, Deaths = deaths, Score = score });
+        }
+
+        // Ends the round and lets the flush run; returns the one report written.
+        protected JsonElement EndRound()
+        {
+            Send(g => g.OnRoundEndFactionWinner(FactionCountry.North, FactionRoundWinnerReason.TimeRanOut));
+            RunFrames(3);
+            return Assert.Single(Reports());
         }
 
         protected static JsonElement Player(JsonElement report, int id) =>
