@@ -108,7 +108,7 @@ namespace HoldfastCensus.Example
         private static void Expect(string[] words, int arguments)
         {
             if (words.Length - 1 != arguments)
-                throw new FormatException($"{words[0]} takes {arguments} arguments, not {words.Length - 1}");
+                throw new FormatException($"{words[0]} takes {arguments} argument(s), not {words.Length - 1}");
         }
 
         private static object Convert(string word, Type type)
