@@ -122,6 +122,10 @@ namespace HoldfastCensus.Tests
             Send(g => g.OnPlayerWeaponSwitch(1, "Musket"));
             Send(g => g.OnPlayerWeaponSwitch(1, ""));
             Send(g => g.OnPlayerWeaponSwitch(1, "Pistol"));
+            // A score of 0, at the end of the match or on the scoreboard, leaves action score unhidden.
+            Scoreboard.LocalPlayer = new HoldfastGame.RoundPlayer { NetworkPlayerID = 1 };
+            Tracker.SetEndOfMatchResults(0, 0, -1, -1);
+            SetScore(1, 0, 0, 0);
 
             var report = EndRound();
 
@@ -133,6 +137,7 @@ namespace HoldfastCensus.Tests
             Assert.Equal(3, shooter.GetProperty("projectiles_hit_objects").GetInt32());
             Assert.Equal(42.5, shooter.GetProperty("damage_dealt_all").GetDouble());
             Assert.Equal(15, shooter.GetProperty("score_from_actions").GetInt64());
+            Assert.Equal(-1, shooter.GetProperty("snapshot_score").GetInt32());
             Assert.Equal("{\"Musket\":2,\"Pistol\":1}", shooter.GetProperty("weapons_used").GetRawText());
             Assert.Equal(50, Player(report, 2).GetProperty("damage_received").GetDouble());
         }

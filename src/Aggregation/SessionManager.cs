@@ -210,6 +210,9 @@ namespace HoldfastCensus.Aggregation
                 _current.RoundId = roundId;
                 _current.UpdateMeta(serverName, mapName, attacking, defending, mode, gameType);
                 Registry.Reset();
+                // As in MapDetails, buffered hurt deltas and distances belong to the old round.
+                _pendingHurt.Clear();
+                _pendingDistances.Clear();
                 EnsureLocalPlayerResolvedLocked();
             }
         }
@@ -291,10 +294,10 @@ namespace HoldfastCensus.Aggregation
                 {
                     var st = _current.GetStats(localId);
                     if (rank > 0) { st.LeaderboardPlace = rank; }
-                    // A higher score always replaces the stored one. A first non-negative score
-                    // fills an unset (-1) snapshot only if it is above zero or no action score has
-                    // built up yet, so a stray 0 cannot hide score already earned from actions.
-                    if (score > st.SnapshotScore || (st.SnapshotScore < 0 && score >= 0 && (score > 0 || st.ScoreFromActions == 0L))) { st.SnapshotScore = score; }
+                    // A higher score replaces a stored one. A first non-negative score fills an
+                    // unset (-1) snapshot only if it is above zero or no action score has built up
+                    // yet, so a stray 0 cannot hide score already earned from actions.
+                    if ((st.SnapshotScore >= 0 && score > st.SnapshotScore) || (st.SnapshotScore < 0 && score >= 0 && (score > 0 || st.ScoreFromActions == 0L))) { st.SnapshotScore = score; }
                     if (kills > st.SnapshotKills || (st.SnapshotKills < 0 && kills >= 0)) { st.SnapshotKills = kills; }
                     if (deaths > st.SnapshotDeaths || (st.SnapshotDeaths < 0 && deaths >= 0)) { st.SnapshotDeaths = deaths; }
 
@@ -627,7 +630,7 @@ namespace HoldfastCensus.Aggregation
                     if (r.Deaths > s.SnapshotDeaths || s.SnapshotDeaths < 0) { s.SnapshotDeaths = r.Deaths; }
                     // A 0 snapshot score doesn't overwrite an unset value once action score exists;
                     // -1 marks never-observed.
-                    if (r.Score > s.SnapshotScore || (s.SnapshotScore < 0 && (r.Score > 0 || s.ScoreFromActions == 0L))) { s.SnapshotScore = r.Score; }
+                    if ((s.SnapshotScore >= 0 && r.Score > s.SnapshotScore) || (s.SnapshotScore < 0 && (r.Score > 0 || s.ScoreFromActions == 0L))) { s.SnapshotScore = r.Score; }
                     if (r.Killstreak > s.SnapshotKillstreak) { s.SnapshotKillstreak = r.Killstreak; }
                 }
             }
