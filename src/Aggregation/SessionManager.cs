@@ -486,8 +486,8 @@ namespace HoldfastCensus.Aggregation
                     if (selfVictim && LocalPlayerId <= 0)  { LocalPlayerId = victimPlayerId; _lastLocalPlayerId = victimPlayerId; }
                     if (!selfKiller && !selfVictim) return;
                 }
-                var killerId = killerPlayerId <= 0 ? "" : (Registry.Get(killerPlayerId)?.SteamId ?? "");
-                var victimId = Registry.Get(victimPlayerId)?.SteamId ?? "";
+                var killerSteamId = killerPlayerId <= 0 ? "" : (Registry.Get(killerPlayerId)?.SteamId ?? "");
+                var victimSteamId = Registry.Get(victimPlayerId)?.SteamId ?? "";
                 var killerName = killerPlayerId <= 0 ? "" : (Registry.Get(killerPlayerId)?.Name ?? "");
                 var victimName = Registry.Get(victimPlayerId)?.Name ?? "";
 
@@ -528,8 +528,8 @@ namespace HoldfastCensus.Aggregation
                     {
                         KillerPlayerId = killerPlayerId,
                         VictimPlayerId = victimPlayerId,
-                        KillerSteamId = killerId,
-                        VictimSteamId = victimId,
+                        KillerSteamId = killerSteamId,
+                        VictimSteamId = victimSteamId,
                         KillerName = killerName,
                         VictimName = victimName,
                         Reason = reasonName ?? "",
