@@ -16,8 +16,8 @@ namespace HoldfastCensus.Events
         /// Instance may be null, so every use below goes through ?. and an event arriving without a
         /// plugin or tracker does nothing.
         /// </summary>
-        private static HoldfastCensusPlugin P => HoldfastCensusPlugin.Instance;
-        private static HoldfastCensus.Aggregation.SessionManager T => P?.Tracker;
+        private static HoldfastCensusPlugin Plugin => HoldfastCensusPlugin.Instance;
+        private static HoldfastCensus.Aggregation.SessionManager Tracker => Plugin?.Tracker;
         /// <summary>
         /// Static, so the ballistics notice is logged once per process, not once per round or per
         /// listener.
@@ -41,8 +41,8 @@ namespace HoldfastCensus.Events
         {
             Safe("OnRoundDetails", () =>
             {
-                P?.LogEvent($"round {roundId} '{serverName}' map={mapName}");
-                T?.RoundDetails(roundId, serverName, mapName,
+                Plugin?.LogEvent($"round {roundId} '{serverName}' map={mapName}");
+                Tracker?.RoundDetails(roundId, serverName, mapName,
                     Fac(attackingFaction), Fac(defendingFaction),
                     Mode(gameplayMode), GType(gameType));
             });
@@ -53,15 +53,15 @@ namespace HoldfastCensus.Events
         {
             Safe("OnRoundEndFactionWinner", () =>
             {
-                P?.LogEvent($"round end winner={Fac(factionCountry)} reason={reason}");
+                Plugin?.LogEvent($"round end winner={Fac(factionCountry)} reason={reason}");
                 // Snapshot the end-round scoreboard first, before the round end is
                 // recorded and the flush is scheduled.
                 ScorePatch.CaptureLiveScores("round-end");
-                T?.RoundEnd(Fac(factionCountry), reason.ToString());
+                Tracker?.RoundEnd(Fac(factionCountry), reason.ToString());
                 // The cause string "round-end" is what the payload builder checks before writing
                 // leaderboard_place, so changing it here drops that field. The flush is deferred
                 // by 2.5 seconds instead of running inline.
-                P?.ScheduleFlush(2.5f, "round-end");
+                Plugin?.ScheduleFlush(2.5f, "round-end");
             });
         }
 
@@ -79,8 +79,8 @@ namespace HoldfastCensus.Events
                 // Only a client with a known steam id sets the reporter; server-side calls and a
                 // zero id are ignored.
                 if (!isClient || steamId == 0) return;
-                P?.LogEvent($"is-client steam={steamId}");
-                T?.SetReporterSteamId(steamId);
+                Plugin?.LogEvent($"is-client steam={steamId}");
+                Tracker?.SetReporterSteamId(steamId);
             });
         }
 
@@ -96,8 +96,8 @@ namespace HoldfastCensus.Events
         {
             Safe("OnPlayerJoined", () =>
             {
-                P?.LogEvent($"joined #{playerId} {playerName} [{regimentTag}] bot={isBot} steam={steamId}");
-                T?.PlayerJoined(playerId, steamId, playerName, regimentTag, isBot);
+                Plugin?.LogEvent($"joined #{playerId} {playerName} [{regimentTag}] bot={isBot} steam={steamId}");
+                Tracker?.PlayerJoined(playerId, steamId, playerName, regimentTag, isBot);
             });
         }
 
@@ -105,12 +105,12 @@ namespace HoldfastCensus.Events
         {
             Safe("OnPlayerLeft", () =>
             {
-                P?.LogEvent($"left #{playerId}");
+                Plugin?.LogEvent($"left #{playerId}");
                 // Comparing with true also covers a null tracker, whose null result schedules
                 // nothing. This cause is not "round-end", so that report carries no
                 // leaderboard_place.
-                if (T?.PlayerLeft(playerId) == true)
-                    P?.ScheduleFlush(1.5f, "local-left");
+                if (Tracker?.PlayerLeft(playerId) == true)
+                    Plugin?.ScheduleFlush(1.5f, "local-left");
             });
         }
 
@@ -119,14 +119,14 @@ namespace HoldfastCensus.Events
         {
             Safe("OnPlayerSpawned", () =>
             {
-                P?.LogEvent($"spawned #{playerId} faction={Fac(factionCountry)} class={playerClass}");
+                Plugin?.LogEvent($"spawned #{playerId} faction={Fac(factionCountry)} class={playerClass}");
                 // Local-player detection: a locally-owned spawn carries a
                 // PlayerOwner component.
                 if (playerGameObject != null && playerGameObject.GetComponent<HoldfastGame.PlayerOwner>() != null)
-                    T?.SetLocalPlayerIdExplicit(playerId);
+                    Tracker?.SetLocalPlayerIdExplicit(playerId);
                 // Recorded after the local id is set, so the tracker already knows the local
                 // player when this spawn reaches it.
-                T?.PlayerSpawned(playerId, Fac(factionCountry), S(playerClass));
+                Tracker?.PlayerSpawned(playerId, Fac(factionCountry), S(playerClass));
             });
         }
 
@@ -135,8 +135,8 @@ namespace HoldfastCensus.Events
         {
             Safe("OnPlayerHurt", () =>
             {
-                P?.LogEvent($"hurt #{playerId} hp {oldHp}->{newHp} ({reason})");
-                T?.PlayerHurt(playerId, oldHp, newHp);
+                Plugin?.LogEvent($"hurt #{playerId} hp {oldHp}->{newHp} ({reason})");
+                Tracker?.PlayerHurt(playerId, oldHp, newHp);
             });
         }
 
@@ -145,10 +145,10 @@ namespace HoldfastCensus.Events
         {
             Safe("OnPlayerKilledPlayer", () =>
             {
-                P?.LogEvent($"kill #{killerPlayerId}>#{victimPlayerId} {reason} '{additionalDetails}'");
+                Plugin?.LogEvent($"kill #{killerPlayerId}>#{victimPlayerId} {reason} '{additionalDetails}'");
                 // Both the reason's name and its numeric value are passed, so the report keeps the
                 // number alongside the name.
-                T?.KilledPlayer(killerPlayerId, victimPlayerId, S(reason), (int)reason, additionalDetails);
+                Tracker?.KilledPlayer(killerPlayerId, victimPlayerId, S(reason), (int)reason, additionalDetails);
             });
         }
 
@@ -156,8 +156,8 @@ namespace HoldfastCensus.Events
         {
             Safe("OnScorableAction", () =>
             {
-                P?.LogEvent($"score #{playerId} +{score} ({reason})");
-                T?.ScorableAction(playerId, score);
+                Plugin?.LogEvent($"score #{playerId} +{score} ({reason})");
+                Tracker?.ScorableAction(playerId, score);
             });
         }
 
@@ -165,8 +165,8 @@ namespace HoldfastCensus.Events
         {
             Safe("OnPlayerShoot", () =>
             {
-                P?.LogEvent($"shoot #{playerId} dry={dryShot}");
-                T?.PlayerShot(playerId, dryShot);
+                Plugin?.LogEvent($"shoot #{playerId} dry={dryShot}");
+                Tracker?.PlayerShot(playerId, dryShot);
             });
         }
 
@@ -184,7 +184,7 @@ namespace HoldfastCensus.Events
                 if (!_shotInfoSeen)
                 {
                     _shotInfoSeen = true;
-                    P?.LogEvent("OnShotInfo received — full ballistics event is active on this server");
+                    Plugin?.LogEvent("OnShotInfo received — full ballistics event is active on this server");
                 }
 
                 // Missing arrays count as zero. Ship, vehicle and damageable-object hits are
@@ -203,9 +203,9 @@ namespace HoldfastCensus.Events
                 // Only shots that hit something are logged, but every shot, misses included, still
                 // reaches the tracker.
                 if (playerHits > 0 || objectHits > 0)
-                    P?.LogEvent($"shotinfo #{playerId} shotCount={shotCount} playerHits={playerHits} objectHits={objectHits} dmg={dmg:F1}");
+                    Plugin?.LogEvent($"shotinfo #{playerId} shotCount={shotCount} playerHits={playerHits} objectHits={objectHits} dmg={dmg:F1}");
 
-                T?.ShotInfo(playerId, playerHits, objectHits, dmg);
+                Tracker?.ShotInfo(playerId, playerHits, objectHits, dmg);
             });
         }
 
@@ -213,8 +213,8 @@ namespace HoldfastCensus.Events
         {
             Safe("OnPlayerWeaponSwitch", () =>
             {
-                P?.LogEvent($"weapon #{playerId} -> {weapon}");
-                T?.WeaponSwitch(playerId, weapon);
+                Plugin?.LogEvent($"weapon #{playerId} -> {weapon}");
+                Tracker?.WeaponSwitch(playerId, weapon);
             });
         }
 
