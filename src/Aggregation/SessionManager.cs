@@ -377,8 +377,7 @@ namespace HoldfastCensus.Aggregation
         {
             lock (_sync)
             {
-                // The entry is read before Left removes it, so the Steam-id check still has data
-                // to compare.
+                // Left only marks the entry, so it keeps the Steam id that the check below compares.
                 var entry = Registry.Get(playerId);
                 Registry.Left(playerId);
                 var isSelf = playerId == LocalPlayerId
